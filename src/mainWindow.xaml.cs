@@ -528,7 +528,7 @@ namespace MD11InstallManager
                         {
                             foreach (InstallablePackage package in install.packages)
                             {
-                                if (lowestVersion == null || package.version.IsNewerThan(lowestVersion))
+                                if (lowestVersion == null || lowestVersion.IsNewerThan(package.version))
                                     lowestVersion = package.version;
                             }
                             break;

@@ -1,0 +1,11 @@
+using System.Windows;
+
+namespace MD11InstallManager
+{
+    /// <summary>
+    /// Base class of the installer's windows
+    /// </summary>
+    public class SharpWindow : Window
+    {
+    }
+}
