@@ -373,7 +373,7 @@ namespace MD11InstallManager
                                 }
 
                                 package.url = package.url.Replace("{package}", package.name);
-                                package.url = package.url.Replace("{version}", package.version.ToString());
+                                package.url = package.url.Replace("{version}", package.version?.ToString());
 
                                 if (!string.IsNullOrWhiteSpace(package.name) && package.version != null)
                                     availablePackages.Add(package);
@@ -1034,7 +1034,7 @@ namespace MD11InstallManager
                         if (success)
                         {
                             progress = (int)(((tasksComplete / totalTasks) + (0.33 / totalTasks)) * 100);
-                            string cacheFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ValleDex Design MD-11\\Cache\\" + package.name + ".cache");
+                            string cacheFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ValleDex Design MD-11\\Cache\\" + package.name + "." + modifyInstalls[simPos].platform + ".cache");
                             RemovePackageFiles(cacheFile, modifyInstalls[simPos].installPath);
 
                             progress = (int)(((tasksComplete / totalTasks) + (0.66 / totalTasks)) * 100);
@@ -1246,7 +1246,7 @@ namespace MD11InstallManager
 
                             foreach (InstallablePackage package in installations[sim2].packages)
                             {
-                                string cacheFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ValleDex Design MD-11\\Cache\\" + package.name + ".cache");
+                                string cacheFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ValleDex Design MD-11\\Cache\\" + package.name + "." + installations[sim2].platform + ".cache");
                                 RemovePackageFiles(cacheFile, installations[sim2].installPath);
                                 tasksComplete += 1;
                                 UpdateProgress((int)((tasksComplete / totalTasks) * 100));
