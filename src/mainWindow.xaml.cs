@@ -360,7 +360,7 @@ namespace MD11InstallManager
                                                 if (node2.Value != "*")
                                                 {
                                                     package.platforms = new List<SimulatorDetection.SimulatorType>();
-                                                    foreach (string temp in new List<string>(node2.Value.Split(',')))
+                                                    foreach (string temp in node2.Value.Split(','))
                                                     {
                                                         SimulatorDetection.SimulatorType tempValue = SimulatorDetection.SimulatorType.Unknown;
                                                         if (Enum.TryParse(temp, out tempValue))
@@ -999,8 +999,8 @@ namespace MD11InstallManager
                         client.DownloadProgressChanged += (object senderP, DownloadProgressChangedEventArgs eP) =>
                         {
                             progress = (int)Math.Round(((tasksComplete / totalTasks) + ((eP.ProgressPercentage / 100.0) / totalTasks)) * 100.0);
-                            int progressInMB = (int)Math.Round((double)eP.BytesReceived / (1024.0 * 1024.0));
-                            int totalInMB = (int)Math.Round((double)eP.TotalBytesToReceive / (1024.0 * 1024.0));
+                            int progressInMB = (int)Math.Round(eP.BytesReceived / (1024.0 * 1024.0));
+                            int totalInMB = (int)Math.Round(eP.TotalBytesToReceive / (1024.0 * 1024.0));
                             UpdateProgress(progress, "Downloading " + package.name + ", " + progressInMB.ToString() + "/" + totalInMB.ToString() + "MB");
                         };
                         client.DownloadFileCompleted += (object senderP, AsyncCompletedEventArgs eP) =>
